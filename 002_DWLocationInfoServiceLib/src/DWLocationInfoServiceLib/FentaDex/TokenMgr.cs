@@ -1,0 +1,115 @@
+using FentaDex;
+using DWLocationInfoServiceLib.DataStruct;
+using DWLocationInfoServiceLib.Utility;
+using System;
+using System.Threading;
+
+namespace DWLocationInfoServiceLib.FentaDex
+{
+    /// <summary>
+    /// Process-wide singleton that fetches an access token from the sign-in helper over IPC. Calls
+    /// are serialized by a lock.
+    /// </summary>
+    internal class TokenMgr
+    {
+        private static IpcClient ipcClient = new IpcClient();
+        public delegate void AsyncEventHandler();
+        private AsyncEventHandler _getTokenIdTask;
+        private IAsyncResult _ia;
+        private string _tmpTokenId = string.Empty;
+        /// <summary>
+        /// Callers share one background fetch, and each caller waits on it in turn.
+        /// </summary>
+        private object _getTokenLockObj = new object();
+
+        // ErrorCode
+        private const int NO_ERROR = 0;
+        private int _convertedError;
+
+        public static readonly TokenMgr Instance = new TokenMgr();
+
+        private TokenMgr()
+        {
+            _getTokenIdTask = new AsyncEventHandler(this.ShowFentaDex);
+        }
+
+        private void ShowFentaDex()
+        {
+            try
+            {
+                _convertedError = NO_ERROR;
+
+                // Wake up FentaDex OR Confirm existence
+                ipcClient.ConfirmAndWakeupFentaDexProcess();
+
+                // run datatranceFromClient (1)
+                ipcClient.DataTranceFromClient(false);
+
+                // Interpreting datatranceFromAuthMgr
+                _tmpTokenId = ipcClient.RemoteObject.AccessToken;
+
+                if (ipcClient.RemoteObject.ErrorCode != NO_ERROR)
+                {
+                    _convertedError = ConstData.ERROR_CL_FENTADEX_INTERNAL;
+                }
+            }
+            catch (Exception)
+            {
+                _convertedError = ConstData.ERROR_CL_FENTADEX_DISCONNECT;
+            }
+        }
+        
+        public string GetTokenId(HttpHelper request)
+        {
+            lock (_getTokenLockObj)
+            {
+                try
+                {
+                    // A new fetch starts only when none is running or the previous one has
+                    // finished.
+                    if (_ia == null || _ia.IsCompleted)
+                    {
+                        _ia = _getTokenIdTask.BeginInvoke(null, null);
+                    }
+
+                    // A caller abort ends the wait but leaves the fetch running. The next call
+                    // then reuses _ia if it has not completed yet.
+                    while (!request.isAbortRequest())
+                    {
+                        if (_ia.IsCompleted)
+                        {
+                            // TokenMgrのスレッドが終了する前にErrorCodeを取得し終えるのを防ぐ
+                            Thread.Sleep(3);
+                            _ia = null;
+                            return _tmpTokenId;
+                        }
+
+                        Thread.Sleep(10);
+                    }
+                    
+                    // If the fetch fails or returns no token, the finally block below throws a
+                    // COMException that replaces this return value.
+                    return string.Empty;
+                }
+                catch (Exception)
+                {
+                    return string.Empty;
+                }
+                finally
+                {
+                    // _convertedError is written by the fetch thread without synchronization. A
+                    // leftover value from an earlier fetch can still throw here after an abort.
+                    if (_convertedError != NO_ERROR)
+                    {
+                        UtilityHelper.ThrowErrorException(_convertedError);
+                    }
+
+                    if (string.IsNullOrEmpty(_tmpTokenId))
+                    {
+                        UtilityHelper.ThrowErrorException(ConstData.ERROR_CL_FENTADEX_INTERNAL);
+                    }
+                }
+            }
+        }
+    }
+}
