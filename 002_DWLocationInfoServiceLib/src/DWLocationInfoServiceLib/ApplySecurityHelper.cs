@@ -157,7 +157,7 @@ namespace DWLocationInfoServiceLib {
         private void ParseErrorJsonString(string jsonString) {
             // If the body deserializes to null, reading errObj throws. The caller turns that into
             // ERROR_INVALID_RESPONSE.
-            ErrorObject errObj = (ErrorObject)JavaScriptConvert.DeserializeObject(jsonString, typeof(ErrorObject));
+            ErrorObject errObj = (ErrorObject)JsonConvert.DeserializeObject(jsonString, typeof(ErrorObject));
             errorCode = errObj.code;
             errorMessage = errObj.message;
         }
@@ -167,7 +167,7 @@ namespace DWLocationInfoServiceLib {
         /// </summary>
         /// <param name="jsonString">Json文字列</param>
         private InstanceObject ParseResultJsonString(string jsonString) {
-            InstanceObject retObj = (InstanceObject)JavaScriptConvert.DeserializeObject(jsonString, typeof(InstanceObject));
+            InstanceObject retObj = (InstanceObject)JsonConvert.DeserializeObject(jsonString, typeof(InstanceObject));
             return retObj;
         }
 

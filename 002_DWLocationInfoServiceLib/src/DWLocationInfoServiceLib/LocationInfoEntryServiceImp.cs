@@ -182,7 +182,7 @@ namespace DWLocationInfoServiceLib {
         /// <param name="jsonString">jsonString</param>
         /// <returns>テナント一覧</returns>
         private TenantItem[] ParseResultJsonString(string jsonString) {
-            TenantListObject tenantList = (TenantListObject)JavaScriptConvert.DeserializeObject(jsonString, typeof(TenantListObject));
+            TenantListObject tenantList = (TenantListObject)JsonConvert.DeserializeObject(jsonString, typeof(TenantListObject));
             // The array size comes from total, not from the length of tenants. A total of 0 gives
             // an empty array. A total larger than the number of tenant entries makes the loop
             // throw, which the caller reports as ERROR_INVALID_RESPONSE.
@@ -199,7 +199,7 @@ namespace DWLocationInfoServiceLib {
         /// </summary>
         /// <param name="jsonString">JSON文字列</param>
         private void ParseErrorJsonString(string jsonString) {
-            ErrorObject errObj = (ErrorObject)JavaScriptConvert.DeserializeObject(jsonString, typeof(ErrorObject));
+            ErrorObject errObj = (ErrorObject)JsonConvert.DeserializeObject(jsonString, typeof(ErrorObject));
             errorCode = errObj.code;
             errorMessage = errObj.message;
         }
