@@ -1,0 +1,89 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using DWLocationInfoServiceLib.DataStruct;
+using DWLocationInfoServiceLib.Utility;
+using Xunit;
+
+namespace Security.Tests
+{
+    /// <summary>FentaDex as its own process, started through the Windows host stand-in.</summary>
+    public class A_ProcessTests
+    {
+        private static readonly string FentaDexExe = Path.Combine(Env.Dir, "FentaDex.exe");
+
+        private static bool Answers()
+        {
+            try
+            {
+                return new global::FentaDex.IpcClient().RemoteObject.ConnectTest();
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
+        [Fact]
+        public void F1_StartsOnceAndServesIpc()
+        {
+            Env.SetServer(Env.ServerUrl);
+            Process first = Process.Start(FentaDexExe);
+            try
+            {
+                Assert.True(Env.WaitFor(Answers, 60), "the IPC server did not answer");
+                Process second = Process.Start(FentaDexExe);
+                Assert.True(second.WaitForExit(60000), "a second start was not refused");
+                Assert.False(first.HasExited);
+            }
+            finally
+            {
+                KillFentaDex();
+            }
+        }
+
+        [Fact]
+        public void L7_TokenStartsFentaDexWhenItDoesNotAnswer()
+        {
+            Env.SetServer(Env.ServerUrl);
+            Assert.False(Answers());
+            try
+            {
+                string token = DWLocationInfoServiceLib.FentaDex.TokenMgr.Instance.GetTokenId(new HttpHelper());
+                Assert.False(string.IsNullOrEmpty(token));
+                Assert.True(Answers());
+            }
+            finally
+            {
+                KillFentaDex();
+            }
+        }
+
+        /// <summary>Ends every FentaDex process of this user.</summary>
+        public static void KillFentaDex()
+        {
+            foreach (string dir in Directory.GetDirectories("/proc"))
+            {
+                int pid;
+                if (int.TryParse(Path.GetFileName(dir), out pid) && pid != Process.GetCurrentProcess().Id && ReadCommandLine(dir).Contains("FentaDex.exe"))
+                {
+                    Process process = Process.GetProcessById(pid);
+                    process.Kill();
+                    process.WaitForExit();
+                }
+            }
+        }
+
+        private static string ReadCommandLine(string dir)
+        {
+            try
+            {
+                return File.ReadAllText(Path.Combine(dir, "cmdline"));
+            }
+            catch (Exception)
+            {
+                return string.Empty;
+            }
+        }
+    }
+}
