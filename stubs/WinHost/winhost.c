@@ -269,7 +269,8 @@ static char *read_value(const char *dir, const char *name, char *type, size_t ty
             if (n >= typelen) n = typelen - 1;
             memcpy(type, t, n);
             type[n] = 0;
-            char *end = strstr(close + 1, "</value>");
+            /* an empty value is written as <value ... /> */
+            char *end = close[-1] == '/' ? close + 1 : strstr(close + 1, "</value>");
             if (end) *end = 0;
             result = strdup(close + 1);
             xml_unescape(result);

@@ -43,6 +43,26 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void F7_IpcClientGetsTheTokensPublishedOnTheRemoteObject()
+        {
+            Env.SetServer(Env.ServerUrl);
+            Process.Start(FentaDexExe);
+            try
+            {
+                Assert.True(Env.WaitFor(Answers, 60), "the IPC server did not answer");
+                global::FentaDex.IpcClient client = new global::FentaDex.IpcClient();
+                client.DataTranceFromClient(false);
+                Assert.NotEqual(string.Empty, client.RemoteObject.AccessToken);
+                Assert.NotEqual(string.Empty, client.RemoteObject.IDToken);
+                Assert.Equal(0, client.RemoteObject.ErrorCode);
+            }
+            finally
+            {
+                KillFentaDex();
+            }
+        }
+
+        [Fact]
         public void L7_TokenStartsFentaDexWhenItDoesNotAnswer()
         {
             Env.SetServer(Env.ServerUrl);

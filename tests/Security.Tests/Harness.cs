@@ -31,10 +31,13 @@ namespace Security.Tests
     /// <summary>The Windows host stand-in, the stand-in service and the settings both parts read.</summary>
     public static class Env
     {
-        public const string ClientKey = @"HKEY_LOCAL_MACHINE\SOFTWARE\DRAVONOR\DocuWorks\DocuWorks Service Client";
+        public const string ClientKey = @"SOFTWARE\DRAVONOR\DocuWorks\DocuWorks Service Client";
         public const string ProxyKey = @"Software\DRAVONOR\DocuWorks\Settings\Proxy";
         public static readonly string Dir = Path.GetDirectoryName(typeof(Env).Assembly.Location);
         public static readonly string ServerUrl;
+
+        /// <summary>A server that only a proxy reaches.</summary>
+        public const string RemoteUrl = "http://tracking.example:8080/";
 
         static Env()
         {
@@ -43,13 +46,22 @@ namespace Security.Tests
             new ServiceStub.Service(port).Start();
             ServerUrl = "http://127.0.0.1:" + port + "/";
             SetServer(ServerUrl);
-            Registry.SetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\DRAVONOR\DWTO", "InstallPath", Path.Combine(Dir, "DWTO"));
+            SetValue(Registry.LocalMachine, @"SOFTWARE\DRAVONOR\DWTO", "InstallPath", Path.Combine(Dir, "DWTO"));
             Registry.CurrentUser.DeleteSubKeyTree(ProxyKey, false);
         }
 
         public static void SetServer(string url)
         {
-            Registry.SetValue(ClientKey, "Server", url);
+            SetValue(Registry.LocalMachine, ClientKey, "Server", url);
+        }
+
+        /// <summary>Writes a value and closes its key, which writes the store the native readers see.</summary>
+        public static void SetValue(RegistryKey root, string key, string name, object value)
+        {
+            using (RegistryKey opened = root.CreateSubKey(key))
+            {
+                opened.SetValue(name, value);
+            }
         }
 
         public static int FreePort()
