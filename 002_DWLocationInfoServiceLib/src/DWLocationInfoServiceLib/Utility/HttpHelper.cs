@@ -373,6 +373,8 @@ namespace DWLocationInfoServiceLib.Utility
         public void AbortRequest()
         {
             isAbort = true;
+            // A request aborted before its callback runs reports no error either.
+            httpStatusCode = HttpStatusCode.OK;
         }
 
 
