@@ -80,7 +80,7 @@ namespace Security.Tests
         }
 
         /// <summary>Ends every FentaDex process of this user.</summary>
-        public static void KillFentaDex()
+        internal static void KillFentaDex()
         {
             foreach (string dir in Directory.GetDirectories("/proc"))
             {
