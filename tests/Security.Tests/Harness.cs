@@ -48,6 +48,8 @@ namespace Security.Tests
             SetServer(ServerUrl);
             SetValue(Registry.LocalMachine, @"SOFTWARE\DRAVONOR\DWTO", "InstallPath", Path.Combine(Dir, "DWTO"));
             Registry.CurrentUser.DeleteSubKeyTree(ProxyKey, false);
+            // an instance stored by an earlier run is unknown to this run's service
+            DWLocationInfoServiceLib.Utility.UtilityHelper.CleanInstanceInfo();
         }
 
         public static void SetServer(string url)
