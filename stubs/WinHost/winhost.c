@@ -129,43 +129,44 @@ uint32_t GetPrivateProfileStringW(const wchar16 *app, const wchar16 *key, const 
     return (uint32_t)n;
 }
 
+static void append_entry(char *out, const char *key, const char *value)
+{
+    strcat(out, key); strcat(out, "="); strcat(out, value); strcat(out, "\n");
+}
+
+/* Sets key=value in [section] (the callers never delete a key or a section). */
 int WritePrivateProfileStringW(const wchar16 *app, const wchar16 *key, const wchar16 *value, const wchar16 *file)
 {
     char *a = to_utf8(app), *k = to_utf8(key), *v = to_utf8(value), *f = to_utf8(file);
-    if (!a || !f) { free(a); free(k); free(v); free(f); return 0; }
+    if (!a || !k || !v || !f) { free(a); free(k); free(v); free(f); return 0; }
     char *text = read_file(f);
     if (!text) text = strdup("");
-    size_t cap = strlen(text) + (k ? strlen(k) : 0) + (v ? strlen(v) : 0) + strlen(a) + 16;
-    char *out = malloc(cap), *save = NULL;
+    char *out = malloc(strlen(text) + strlen(k) + strlen(v) + strlen(a) + 16), *save = NULL;
     out[0] = 0;
     int in_section = 0, found_section = 0, written = 0;
     for (char *line = strtok_r(text, "\n", &save); line; line = strtok_r(NULL, "\n", &save)) {
         char *copy = strdup(line), *t = trim(copy);
+        int replaced = 0;
         if (*t == '[') {
-            if (in_section && !written && k && v) { strcat(out, k); strcat(out, "="); strcat(out, v); strcat(out, "\n"); written = 1; }
+            if (in_section && !written) { append_entry(out, k, v); written = 1; }
             char *end = strchr(t, ']');
             if (end) *end = 0;
             in_section = strcasecmp(t + 1, a) == 0;
             found_section |= in_section;
-            if (in_section && !k) { free(copy); continue; }
         } else if (in_section) {
-            if (!k) { free(copy); continue; }
             char *eq = strchr(t, '=');
             if (eq) { *eq = 0; }
             if (eq && strcasecmp(trim(t), k) == 0) {
-                if (v && !written) { strcat(out, k); strcat(out, "="); strcat(out, v); strcat(out, "\n"); }
-                written = 1;
-                free(copy);
-                continue;
+                if (!written) append_entry(out, k, v);
+                written = replaced = 1;
             }
         }
         free(copy);
-        strcat(out, line);
-        strcat(out, "\n");
+        if (!replaced) { strcat(out, line); strcat(out, "\n"); }
     }
-    if (k && v && !written) {
+    if (!written) {
         if (!found_section) { strcat(out, "["); strcat(out, a); strcat(out, "]\n"); }
-        strcat(out, k); strcat(out, "="); strcat(out, v); strcat(out, "\n");
+        append_entry(out, k, v);
     }
     FILE *fp = fopen(f, "wb");
     int ok = fp != NULL;
