@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
@@ -87,6 +89,36 @@ namespace Security.Tests
             System.Threading.Thread.Sleep(300);
             entry.Cancel();
             Assert.Null(running.Result);
+        }
+
+        [Fact]
+        public void L2_CancelDuringRegistrationStoresNothingAndLeavesTheListNull()
+        {
+            LocationInfoEntryServiceImp entry = new LocationInfoEntryServiceImp();
+            TenantItem[] tenants;
+            // FentaDex holds a valid token afterwards, so only the registration meets the silent server
+            entry.GetTenantList(out tenants);
+            UtilityHelper.CleanInstanceInfo();
+            TcpListener silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            try
+            {
+                Env.SetServer("http://127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port + "/");
+                Task<TenantItem[]> running = Task.Run(() =>
+                {
+                    entry.GetTenantList(out tenants);
+                    return tenants;
+                });
+                Assert.True(silent.AcceptTcpClientAsync().Wait(TimeSpan.FromSeconds(30)), "api/applyInstance was not requested");
+                entry.Cancel();
+                Assert.Null(running.Result);
+                Assert.False(UtilityHelper.CheckSecurityKeyExist());
+            }
+            finally
+            {
+                silent.Stop();
+                Env.SetServer(Env.ServerUrl);
+            }
         }
 
         [Fact]

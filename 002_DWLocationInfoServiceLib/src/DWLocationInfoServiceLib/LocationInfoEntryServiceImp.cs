@@ -93,6 +93,10 @@ namespace DWLocationInfoServiceLib {
                     } catch (Exception) {
                         throw;
                     }
+                    //リクエストが中止された場合は終了する
+                    if (instanceObject == null) {
+                        return;
+                    }
                     //現在ユーザーのレジストリにInstanceのキーが存在していない場合、作成
                     if (!UtilityHelper.RegisterKeyIsExist(Registry.CurrentUser, SERVICE_CLIENT_REGISTER, "Instance")) {
                         //レジストリ作成
