@@ -1,8 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using DWLocationInfoServiceLib.DataStruct;
 using DWLocationInfoServiceLib.Utility;
+using Microsoft.Win32;
 using Xunit;
 
 namespace Security.Tests
@@ -67,14 +69,21 @@ namespace Security.Tests
         {
             Env.SetServer(Env.ServerUrl);
             Assert.False(Answers());
+            Env.SetValue(Registry.CurrentUser, Env.LogModeKey, "LogMode", 2);
+            string log = Env.TraceLog();
+            int logged = File.Exists(log) ? File.ReadAllText(log).Length : 0;
             try
             {
                 string token = DWLocationInfoServiceLib.FentaDex.TokenMgr.Instance.GetTokenId(new HttpHelper());
                 Assert.False(string.IsNullOrEmpty(token));
                 Assert.True(Answers());
+                // started once, however long it takes to answer: no second copy was refused
+                Assert.True(Env.WaitFor(() => FentaDexProcessIds().Count == 1));
+                Assert.DoesNotContain("Double launch", File.ReadAllText(log).Substring(logged));
             }
             finally
             {
+                Registry.CurrentUser.DeleteSubKey(Env.LogModeKey, false);
                 KillFentaDex();
             }
         }
@@ -82,16 +91,26 @@ namespace Security.Tests
         /// <summary>Ends every FentaDex process of this user.</summary>
         internal static void KillFentaDex()
         {
+            foreach (int pid in FentaDexProcessIds())
+            {
+                Process process = Process.GetProcessById(pid);
+                process.Kill();
+                process.WaitForExit();
+            }
+        }
+
+        private static List<int> FentaDexProcessIds()
+        {
+            List<int> ids = new List<int>();
             foreach (string dir in Directory.GetDirectories("/proc"))
             {
                 int pid;
                 if (int.TryParse(Path.GetFileName(dir), out pid) && pid != Process.GetCurrentProcess().Id && ReadCommandLine(dir).Contains("FentaDex.exe"))
                 {
-                    Process process = Process.GetProcessById(pid);
-                    process.Kill();
-                    process.WaitForExit();
+                    ids.Add(pid);
                 }
             }
+            return ids;
         }
 
         private static string ReadCommandLine(string dir)

@@ -16,7 +16,6 @@ namespace Security.Tests
     /// <summary>FentaDex's jobs, with its main form running as Program starts it.</summary>
     public class B_FentaDexTests
     {
-        private const string LogModeKey = @"SOFTWARE\DRAVONOR\DocuWorks\DocuWorks Service Client\FentaDex";
         private static readonly string TokenPath = Env.Get<string>(typeof(TokenMgr), "_localTokenPath");
         private readonly UiHarness _ui = UiHarness.Instance;
 
@@ -183,19 +182,17 @@ namespace Security.Tests
         [Fact]
         public void F9_LogModeFromCurrentUserOverridesLocalMachine()
         {
-            string appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-            string log = Path.Combine(appData, @"DRAVONOR\DocuWorks\DocuWorks Service Client\FentaDex\log\\") + "TraceLog"
-                         + DateTime.Now.ToString("yyyyMMdd") + ".log";
+            string log = Env.TraceLog();
             string run = Guid.NewGuid().ToString("N");
             Func<string, bool> written = text => File.Exists(log) && File.ReadAllText(log).Contains(text + run);
             try
             {
-                Env.SetValue(Registry.LocalMachine, LogModeKey, "LogMode", 3);
-                Env.SetValue(Registry.CurrentUser, LogModeKey, "LogMode", 0);
+                Env.SetValue(Registry.LocalMachine, Env.LogModeKey, "LogMode", 3);
+                Env.SetValue(Registry.CurrentUser, Env.LogModeKey, "LogMode", 0);
                 Logger.WriteTraceLog("user says none" + run);
-                Registry.CurrentUser.DeleteSubKey(LogModeKey);
+                Registry.CurrentUser.DeleteSubKey(Env.LogModeKey);
                 Logger.WriteTraceLog("machine says trace" + run);
-                Env.SetValue(Registry.LocalMachine, LogModeKey, "LogMode", 1);
+                Env.SetValue(Registry.LocalMachine, Env.LogModeKey, "LogMode", 1);
                 Logger.WriteTraceLog("machine says errors only" + run);
                 Logger.WriteErrorLog(new WebException("unreachable" + run), AuthenticateErrorCode.ERROR_CONNECT_FAILURE, false);
                 Assert.False(written("user says none"));
@@ -205,8 +202,8 @@ namespace Security.Tests
             }
             finally
             {
-                Registry.LocalMachine.DeleteSubKey(LogModeKey, false);
-                Registry.CurrentUser.DeleteSubKey(LogModeKey, false);
+                Registry.LocalMachine.DeleteSubKey(Env.LogModeKey, false);
+                Registry.CurrentUser.DeleteSubKey(Env.LogModeKey, false);
             }
         }
 

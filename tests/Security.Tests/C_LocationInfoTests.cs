@@ -192,7 +192,7 @@ namespace Security.Tests
             Env.SetProxy(1, port, "user");
             try
             {
-                Assert.Equal(new Uri("http://127.0.0.1:" + port + "/"), UtilityHelper.CreateProxy().Address);
+                Assert.Equal(new Uri("http://127.0.0.1:" + port + "/"), ((WebProxy)UtilityHelper.CreateProxy()).Address);
                 HttpHelper http = new HttpHelper();
                 // the proxy is bypassed for local addresses, so the server is named
                 http.CreateGetHttpResponse(Env.RemoteUrl + "api/entry", "token", "nonce", "signature", "instance");

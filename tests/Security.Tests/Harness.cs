@@ -33,6 +33,7 @@ namespace Security.Tests
     {
         public const string ClientKey = @"SOFTWARE\DRAVONOR\DocuWorks\DocuWorks Service Client";
         public const string ProxyKey = @"Software\DRAVONOR\DocuWorks\Settings\Proxy";
+        public const string LogModeKey = @"SOFTWARE\DRAVONOR\DocuWorks\DocuWorks Service Client\FentaDex";
         public static readonly string Dir = Path.GetDirectoryName(typeof(Env).Assembly.Location);
         public static readonly string ServerUrl;
 
@@ -50,6 +51,13 @@ namespace Security.Tests
             Registry.CurrentUser.DeleteSubKeyTree(ProxyKey, false);
             // an instance stored by an earlier run is unknown to this run's service
             DWLocationInfoServiceLib.Utility.UtilityHelper.CleanInstanceInfo();
+        }
+
+        /// <summary>Today's trace log of FentaDex.</summary>
+        public static string TraceLog()
+        {
+            return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                                @"DRAVONOR\DocuWorks\DocuWorks Service Client\FentaDex\log\\") + "TraceLog" + DateTime.Now.ToString("yyyyMMdd") + ".log";
         }
 
         public static void SetServer(string url)

@@ -79,16 +79,18 @@ namespace FentaDex {
         /// 接続できない場合は起動する
         /// </summary>
         public void ConfirmAndWakeupFentaDexProcess() {
-            // Makes up to WAKEUP_RETRY_MAX attempts, sleeping SLEEP_TIME ms after each launch: 10
+            // Makes up to WAKEUP_RETRY_MAX attempts, sleeping SLEEP_TIME ms after each: 10
             // × 1000 ms, so about 10 s at most. It returns without an error even when every
             // attempt fails.
             for (int retryIndex = 0; retryIndex < WAKEUP_RETRY_MAX; retryIndex++) {
                 if (ConnectTest()) { return; }
-                //起動
-                DirectoryInfo parentDirInfo = new DirectoryInfo(DWTOInstallPath);
-                // Each failed attempt starts another FentaDex.exe process.
-                string strFentaDexPath = Path.Combine(parentDirInfo.Parent.FullName, FENTADEX_NAME);
-                Process.Start(strFentaDexPath);
+                // Only the first failed attempt starts FentaDex.exe; the others wait for it to answer.
+                if (retryIndex == 0) {
+                    //起動
+                    DirectoryInfo parentDirInfo = new DirectoryInfo(DWTOInstallPath);
+                    string strFentaDexPath = Path.Combine(parentDirInfo.Parent.FullName, FENTADEX_NAME);
+                    Process.Start(strFentaDexPath)?.Dispose();
+                }
                 //待ち時間を伸ばし接続試験を行う
                 Thread.Sleep(SLEEP_TIME);
             }

@@ -87,8 +87,8 @@ namespace DWLocationInfoServiceLib.FentaDex
                         Thread.Sleep(10);
                     }
                     
-                    // If the fetch fails or returns no token, the finally block below throws a
-                    // COMException that replaces this return value.
+                    // After an abort the finally block below throws nothing, so the caller gets
+                    // this empty token.
                     return string.Empty;
                 }
                 catch (Exception)
@@ -97,14 +97,14 @@ namespace DWLocationInfoServiceLib.FentaDex
                 }
                 finally
                 {
-                    // _convertedError is written by the fetch thread without synchronization. A
-                    // leftover value from an earlier fetch can still throw here after an abort.
-                    if (_convertedError != NO_ERROR)
+                    // _convertedError is written by the fetch thread without synchronization, so it
+                    // is read only when the wait was not aborted, that is after the fetch finished.
+                    if (!request.isAbortRequest() && _convertedError != NO_ERROR)
                     {
                         UtilityHelper.ThrowErrorException(_convertedError);
                     }
 
-                    if (string.IsNullOrEmpty(_tmpTokenId))
+                    if (!request.isAbortRequest() && string.IsNullOrEmpty(_tmpTokenId))
                     {
                         UtilityHelper.ThrowErrorException(ConstData.ERROR_CL_FENTADEX_INTERNAL);
                     }

@@ -188,7 +188,7 @@ namespace DWLocationInfoServiceLib.Utility
             IAsyncResult ir = (IAsyncResult)request.BeginGetResponse(new AsyncCallback(RequestCompleted), request);
 
             Timeout = false;
-            // The timeout callback aborts the request and then sets Timeout. It is registered
+            // The timeout callback sets Timeout and then aborts the request. It is registered
             // once, so it fires at most once.
             ThreadPool.RegisterWaitForSingleObject(ir.AsyncWaitHandle, new WaitOrTimerCallback(TimeoutCallback), request, iTimeout, true);
 
@@ -364,8 +364,8 @@ namespace DWLocationInfoServiceLib.Utility
                 HttpWebRequest request = state as HttpWebRequest;
                 if (request != null)
                 {
-                    request.Abort();
                     Timeout = true;
+                    request.Abort();
                 }
             }
         }

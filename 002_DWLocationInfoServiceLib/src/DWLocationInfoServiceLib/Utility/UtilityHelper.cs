@@ -35,7 +35,7 @@ namespace DWLocationInfoServiceLib.Utility
 
         private UtilityHelper() { }
 
-        public static WebProxy CreateProxy()
+        public static IWebProxy CreateProxy()
         {
             bool use = false;
             // Buffer capacities fix how much the native call can write. A longer host, user name
@@ -57,7 +57,7 @@ namespace DWLocationInfoServiceLib.Utility
             }
 
             //Getに失敗した場合は、システムプロクシを取得
-            return WebRequest.GetSystemWebProxy() as WebProxy;
+            return WebRequest.GetSystemWebProxy();
         }
 
         public static bool IsUrl(string url)
