@@ -35,10 +35,9 @@ namespace FentaDex
             // Zero is no error, so nothing is shown.
             if (ErrorCode.ErrorCode != AuthenticateErrorCode.AUTHENTICATE_ERROR_NOERROR)
             {
-                // Codes whose upper 20 bits equal the sign-in offset, such as
-                // AUTHENTICATION_CANCEL, are left without a message here; every other non-zero
-                // code goes to the web request message path.
-                if ((ErrorCode.ErrorCode & AuthenticateErrorCode.MASK_UPPER_20BIT) != AuthenticateErrorCode.OFFSET_AUTHENTICATE_ERROR)
+                // A sign-in the user cancelled is left without a message; every other non-zero
+                // code, the sign-in errors included, goes to the message path below.
+                if (ErrorCode.ErrorCode != AuthenticateErrorCode.AUTHENTICATION_CANCEL)
                 {
                     //Post時のエラーブロック
                     HttpErrorMessage(ErrorCode.ErrorCode);

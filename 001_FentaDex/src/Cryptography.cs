@@ -6,7 +6,7 @@ using System.Text;
 namespace FentaDex
 {
     /// <summary>
-    /// パスワードを元にした文字列の暗号化/復号化
+    /// 利用者の資格情報(DPAPI)とパスワードを元にした文字列の暗号化/復号化
     /// </summary>
     internal class Cryptography
     {
@@ -30,12 +30,9 @@ namespace FentaDex
         {
             byte[] source = Encoding.UTF8.GetBytes(sourceString);
 
-            using (RijndaelManaged rijndael = CreateRijndael(password))
-            using (ICryptoTransform encryptor = rijndael.CreateEncryptor())
-            {
-                byte[] encrypted = encryptor.TransformFinalBlock(source, 0, source.Length);
-                return Convert.ToBase64String(encrypted);
-            }
+            // 鍵は利用者のログオン資格情報から生成される(パスワードは追加のエントロピー)
+            byte[] encrypted = ProtectedData.Protect(source, Encoding.UTF8.GetBytes(password), DataProtectionScope.CurrentUser);
+            return Convert.ToBase64String(encrypted);
         }
 
         /// <summary>
@@ -54,6 +51,14 @@ namespace FentaDex
             try
             {
                 byte[] source = Convert.FromBase64String(sourceString);
+                try
+                {
+                    return Encoding.UTF8.GetString(ProtectedData.Unprotect(source, Encoding.UTF8.GetBytes(password), DataProtectionScope.CurrentUser));
+                }
+                catch (CryptographicException)
+                {
+                    // 以前の形式(パスワードのみから生成した鍵)で保存された文字列
+                }
 
                 using (RijndaelManaged rijndael = CreateRijndael(password))
                 using (ICryptoTransform decryptor = rijndael.CreateDecryptor())

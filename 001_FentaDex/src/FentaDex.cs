@@ -203,7 +203,9 @@ namespace FentaDex
                 // and mark the token valid.
                 SetTokenForIpc(tokenMgr, true);
 
-                // Timer start for the valid time of the access token.
+                // Timer start for the valid time of the access token. Stop first, because Start
+                // does not restart a countdown that is still running.
+                tokenLifeTimer.Stop();
                 tokenLifeTimer.Start();
                 Logger.WriteTraceLog("The timer was set to delete an access token");
                 ValidateAccessToken(true);

@@ -137,10 +137,6 @@ namespace FentaDex
             {
                 judgment = false;
             }
-            else if (proxyInfo.UserName == String.Empty)
-            {
-                judgment = false;
-            }
             return judgment;
         }
 

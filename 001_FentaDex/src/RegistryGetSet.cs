@@ -99,6 +99,7 @@ namespace FentaDex
             try
             {
                 value = (string)ReadRegKey(HKEY_LOCAL_MACHINE, regKeyName, regGetValueName);
+                getKeySuccessFlag = value != null;
             }
             catch (Exception)
             {

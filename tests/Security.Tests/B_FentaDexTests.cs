@@ -3,7 +3,9 @@ using System;
 using System.ComponentModel;
 using System.IO;
 using System.Net;
+using System.Security.Cryptography;
 using System.Security.Principal;
+using System.Text;
 using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
@@ -102,8 +104,13 @@ namespace Security.Tests
             LogIn();
             string stored = IniFileHandler.ReadIniString("RefreshToken", "TokenValue", string.Empty, TokenPath);
             Assert.NotEqual(string.Empty, stored);
-            Assert.Equal(_ui.Ui(() => new TokenMgr(Form).RefreshToken), Cryptography.DecryptString(stored, WindowsIdentity.GetCurrent().User.ToString()));
-            Assert.NotEqual(stored, _ui.Ui(() => new TokenMgr(Form).RefreshToken));
+            string token = _ui.Ui(() => new TokenMgr(Form).RefreshToken);
+            string sid = WindowsIdentity.GetCurrent().User.ToString();
+            Assert.Equal(token, Cryptography.DecryptString(stored, sid));
+            Assert.NotEqual(stored, token);
+            // the key comes from the user's logon credentials, not from the SID alone
+            byte[] protectedToken = Convert.FromBase64String(stored);
+            Assert.Equal(token, Encoding.UTF8.GetString(ProtectedData.Unprotect(protectedToken, Encoding.UTF8.GetBytes(sid), DataProtectionScope.CurrentUser)));
         }
 
         [Fact]
@@ -226,8 +233,9 @@ namespace Security.Tests
                 Assert.StartsWith("POST " + Env.RemoteUrl + "oauth2/token", requestLine());
                 Env.SetProxy(0, port, "user");
                 Assert.False(new ProxySetting().IsValidProxySetting);
+                // a proxy without authentication is used too
                 Env.SetProxy(1, port, string.Empty);
-                Assert.False(new ProxySetting().IsValidProxySetting);
+                Assert.True(new ProxySetting().IsValidProxySetting);
             }
             finally
             {
@@ -260,6 +268,7 @@ namespace Security.Tests
             Assert.Equal(string.Format(Resources.AUTHENTICATE_HTTP_ERROR_TIMEOUT, "8007D00E"), message(AuthenticateErrorCode.ERROR_TIMEOUT));
             Assert.Equal(string.Format(Resources.SERVER_DISCONNECT_ERROR, "800C0005"), message(AuthenticateErrorCode.INET_E_RESOURCE_NOT_FOUND));
             Assert.Equal(string.Format(Resources.OTHER_ERROR, "8007D1C2"), message(AuthenticateErrorCode.OFFSET_AUTHENTICATE_HTTP_ERROR + 450));
+            Assert.Equal(string.Format(Resources.OTHER_ERROR, "8007CFFF"), message(AuthenticateErrorCode.UNEXPECTED_ERROR));
             Assert.Null(message(AuthenticateErrorCode.AUTHENTICATION_CANCEL));
             Assert.Null(message(AuthenticateErrorCode.AUTHENTICATE_ERROR_NOERROR));
         }
