@@ -5,7 +5,7 @@ namespace FentaDex
 {
     public partial class AuthProgressBar : Form
     {
-        private Control cont; //プログレスバーを見えるようにするのに使われるコントロール
+        private Control lastActiveControl; //プログレスバーを見えるようにするのに使われるコントロール
         private ObservationActiveWindow _observation = null;    // アクティブウィンドウ監視用インスタンス(プログレスバー表示)
 
         public AuthProgressBar()
@@ -52,14 +52,14 @@ namespace FentaDex
         {
             // Remembers which control had focus when the dialog loses activation, so that
             // Activated can give focus back to the same control.
-            cont = this.ActiveControl;
+            lastActiveControl = this.ActiveControl;
         }
 
         private void AuthProgressBar_Activated(object sender, EventArgs e)
         {
             // Restores the control saved in Deactivate. Before the first Deactivate this is still
             // null.
-            this.ActiveControl = cont;
+            this.ActiveControl = lastActiveControl;
         }
 
         /// <summary>

@@ -21,7 +21,7 @@ namespace FentaDex
         private IpcServer ipcServerLocation;
 
         // 3,000,000 ms = 50 mnutues
-        private static System.Timers.Timer tokenLifeTimer = new System.Timers.Timer(3000000);
+        private static System.Timers.Timer tokenLifeTimer = new System.Timers.Timer(ACCESSTOKEN_LIFE_SPAN);
         #endregion
         private const string DWA_KEY_NAME       = @"SOFTWARE\DRAVONOR\DocuWorks\DocuWorks Service Client";
         private const string AUTHORIZE_SERVERVALUE_NAME = "Server";

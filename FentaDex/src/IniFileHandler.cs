@@ -13,10 +13,10 @@ namespace FentaDex
         /// <param name="lpAppName">セクション名</param>
         /// <param name="lpKeyName">キー名</param>
         /// <param name="lpString">書き込み文字列</param>
-        /// <param name="lpFileNmae">ファイル名</param>
-        public static void WriteIniString(string lpAppName, string lpKeyName, string lpString, string lpFileNmae)
+        /// <param name="lpFileName">ファイル名</param>
+        public static void WriteIniString(string lpAppName, string lpKeyName, string lpString, string lpFileName)
         {
-            NativeMethods.WritePrivateProfileString(lpAppName, lpKeyName, lpString, lpFileNmae);
+            NativeMethods.WritePrivateProfileString(lpAppName, lpKeyName, lpString, lpFileName);
         }
 
         /// <summary>

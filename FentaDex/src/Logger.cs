@@ -28,11 +28,11 @@ namespace FentaDex
         //レジストリ値の名前
         private const string LOGMODE_VALUE_NAME = "LogMode";
         //レジストリの値(トレースログ)
-        private const uint LOGMODE_TRACE_LOG = (UInt32)2;
+        private const uint LOGMODE_TRACE_LOG = 2;
         //レジストリの値(エラーログ)
-        private const uint LOGMODE_EXCEPTION_LOG = (UInt32)1;
+        private const uint LOGMODE_EXCEPTION_LOG = 1;
         //レジストリの値(ログを出力しない)
-        private const uint LOGMODE_NO_LOG = (UInt32)0;
+        private const uint LOGMODE_NO_LOG = 0;
 
         //レジストリの値を読み取る時のエラー用の値
         private const int REGVALUE_NG = -1;
@@ -125,7 +125,7 @@ namespace FentaDex
                     }
                     if ((regLocalLogmode & LOGMODE_TRACE_LOG) > 0)
                     {
-                        logMode += 2;
+                        logMode += LOGMODE_TRACE_LOG;
                     }
                 }
             }
@@ -138,7 +138,7 @@ namespace FentaDex
                 }
                 if ((regCurrentLogmode & LOGMODE_TRACE_LOG) > 0)
                 {
-                    logMode += 2;
+                    logMode += LOGMODE_TRACE_LOG;
                 }
             }
             return logMode;

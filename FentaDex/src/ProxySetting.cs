@@ -111,7 +111,7 @@ namespace FentaDex
             }
             catch (Exception ex)
             {
-                Logger.WriteErrorLog(ex, (long?)GET_PROXY_SUCCESS, proxyInfo);
+                Logger.WriteErrorLog(ex, GET_PROXY_SUCCESS, proxyInfo);
             }
             return proxyInfo;
         }

@@ -37,33 +37,31 @@ namespace FentaDex
                 if (NativeMethods.RegOpenKeyExW(handle, regKeyName, 0, KEY_QUERY_VALUE | KEY_WOW64_32KEY, ref openHandle) == ERROR_SUCCESS)
                 {
                     //取得する値の型を格納する変数(キーの種類)
-                    int rewType = 0;
+                    int valueType = 0;
                     //1行あたりのバイト数を格納する変数
                     int byteCount = 0;
 
                     //値の長さを取得
-                    if (NativeMethods.RegQueryValueExW(openHandle, regGetValueName, IntPtr.Zero, ref rewType, null,
+                    if (NativeMethods.RegQueryValueExW(openHandle, regGetValueName, IntPtr.Zero, ref valueType, null,
                                                        ref byteCount) == ERROR_SUCCESS)
                     {
-                        if (rewType == RegistryValueKind.String.GetHashCode())
+                        if (valueType == (int)RegistryValueKind.String)
                         {
                             StringBuilder sbGetValueData = new StringBuilder(byteCount);
 
-                            if (NativeMethods.RegQueryValueExW(openHandle, regGetValueName, IntPtr.Zero, ref rewType, sbGetValueData,
+                            if (NativeMethods.RegQueryValueExW(openHandle, regGetValueName, IntPtr.Zero, ref valueType, sbGetValueData,
                                                                ref byteCount) == ERROR_SUCCESS)
                             {
-                                getValueData = new object();
                                 getValueData = sbGetValueData.ToString();
                             }
                         }
-                        else if (rewType == RegistryValueKind.DWord.GetHashCode())//32bit符号あり整数
+                        else if (valueType == (int)RegistryValueKind.DWord)//32bit符号あり整数
                         {
                             int intGetValueData = 0;
 
-                            if (NativeMethods.RegQueryValueExW(openHandle, regGetValueName, IntPtr.Zero, ref rewType, ref intGetValueData,
+                            if (NativeMethods.RegQueryValueExW(openHandle, regGetValueName, IntPtr.Zero, ref valueType, ref intGetValueData,
                                                                ref byteCount) == ERROR_SUCCESS)
                             {
-                                getValueData = new object();
                                 getValueData = intGetValueData;
                             }
                         }

@@ -8,7 +8,7 @@ namespace FentaDex
     internal class TokenMgr
     {
         private static string _localTokenDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
-                                               @"DRAVONOR\DocuWorks\DocuWorks Service Client\FentaDex\Token");
+                                               LOCAL_REFRESHTOKEN_FILE_DIR);
         private static string _localTokenPath = Path.Combine(_localTokenDir, "refresh.tkn");
 
         private AuthenticateErrorMessageMgr _errorJudge;
