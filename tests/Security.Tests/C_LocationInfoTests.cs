@@ -214,10 +214,10 @@ namespace Security.Tests
                 { "InstanceId", "I" }, { "Nonce", "N" }, { "Body", "{\"A\":1}" },
             };
             Assert.Equal("post&http://h/api/1/documentlocation&user-agent=ua&authorization=bearer tok&clientid=c&instanceid=i&nonce=n&{\"a\":1}",
-                         UtilityHelper.GetOrderyStringInRequest(request, ControllerType.LOG_REGISTER));
+                         UtilityHelper.GetOrderedStringInRequest(request, ControllerType.LOG_REGISTER));
             Assert.Equal("get&http://h/api/1/documentlocation&user-agent=ua&authorization=bearer tok&clientid=c&instanceid=i&nonce=n",
-                         UtilityHelper.GetOrderyStringInRequest(request, ControllerType.LOG_HISTORY_TRAY));
-            Assert.Equal("get&u", UtilityHelper.GetOrderyStringInRequest(new Dictionary<string, string> { { "url", "u" } }, ControllerType.ENTRY));
+                         UtilityHelper.GetOrderedStringInRequest(request, ControllerType.LOG_HISTORY_TRAY));
+            Assert.Equal("get&u", UtilityHelper.GetOrderedStringInRequest(new Dictionary<string, string> { { "url", "u" } }, ControllerType.ENTRY));
         }
 
         [Fact]

@@ -72,11 +72,7 @@ namespace DWLocationInfoServiceLib {
         public void GetInstanceInfo(out InstanceObject instanceObj) {
             instanceObj = null;
             //インスタンス申請リクエストをサーバーに送信する
-            try {
-                SendRequest();
-            } catch (Exception) {
-                throw;
-            }
+            SendRequest();
             //レスポンスのJSON文字列取得
             string jsonString = httpHelper.GetJsonString();
             //ステータスコードが 200 でない場合JSON文字列を解析してエラーコードを取得する
@@ -111,11 +107,11 @@ namespace DWLocationInfoServiceLib {
         /// </summary>
         private void SendRequest() {
             //エンドポイントURLの取得
-            string endPointURL = UtilityHelper.ReadStringRegister(Registry.LocalMachine, @"SOFTWARE\DRAVONOR\DocuWorks\DocuWorks Service Client", "Server");
+            string endPointURL = UtilityHelper.ReadStringRegister(Registry.LocalMachine, ConstData.HOST_URL, ConstData.SERVER_NAME);
             if ((endPointURL.Length > 0) && (endPointURL.Substring(endPointURL.Length - 1, 1).CompareTo("/") != 0)) {
                 endPointURL = endPointURL + "/";
             }
-            endPointURL += "api/applyInstance";
+            endPointURL += ConstData.GetINSTANCE_URL;
             //URLチェック
             if (!UtilityHelper.IsUrl(endPointURL)) {
                 throw new COMException(string.Empty, ERROR_INVALID_URL);
@@ -129,17 +125,17 @@ namespace DWLocationInfoServiceLib {
             //署名データを作成する
             Dictionary<string, string> dicStringInRequest = new Dictionary<string, string>()
             {
-                {"HttpMethed", "GET" },
-                {"User-Agent", "DocuWorksTray_200" },
-                {"authorization", tokenId },
-                {"ClientId", CLIENT_ID },
-                {"Nonce", nonce },
-                {"url", endPointURL },
+                {ConstData.HTTP_HEADER_METHOD, ConstData.HTTP_GET_METHOD },
+                {ConstData.HTTP_HEADER_UserAgent, ConstData.HTTP_USER_AGENT },
+                {ConstData.HTTP_HEADER_Authorization, tokenId },
+                {ConstData.CLIENT_ID_KEY, CLIENT_ID },
+                {ConstData.HTTP_NONCE, nonce },
+                {ConstData.HTTP_URL, endPointURL },
             };
             // The key names, including "HttpMethed", and the ControllerType decide what
-            // GetOrderyStringInRequest produces. Changing them changes the signature the server
+            // GetOrderedStringInRequest produces. Changing them changes the signature the server
             // has to match.
-            string strDataSign = UtilityHelper.GetOrderyStringInRequest(dicStringInRequest, ControllerType.INSTANCE_APPLY);
+            string strDataSign = UtilityHelper.GetOrderedStringInRequest(dicStringInRequest, ControllerType.INSTANCE_APPLY);
             // No instance key exists yet at this point, so this request is signed with the fixed
             // SIGN_KEY. The tenant-list request uses the stored instance key instead.
             hmacString = UtilityHelper.Sign(SIGN_KEY, strDataSign);

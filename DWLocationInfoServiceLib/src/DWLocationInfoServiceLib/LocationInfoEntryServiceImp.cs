@@ -85,33 +85,29 @@ namespace DWLocationInfoServiceLib {
                 // signed with those credentials.
                 if (UtilityHelper.CheckAfterFourHourAM() || !UtilityHelper.CheckSecurityKeyExist()) {
                     InstanceObject instanceObject = null;
-                    try {
-                        // Kept in a field so that Cancel can abort the registration request while
-                        // it is in progress.
-                        _applySecurityHelper = new ApplySecurityHelper();
-                        _applySecurityHelper.GetInstanceInfo(out instanceObject);
-                    } catch (Exception) {
-                        throw;
-                    }
+                    // Kept in a field so that Cancel can abort the registration request while it
+                    // is in progress.
+                    _applySecurityHelper = new ApplySecurityHelper();
+                    _applySecurityHelper.GetInstanceInfo(out instanceObject);
                     //リクエストが中止された場合は終了する
                     if (instanceObject == null) {
                         return;
                     }
                     //現在ユーザーのレジストリにInstanceのキーが存在していない場合、作成
-                    if (!UtilityHelper.RegisterKeyIsExist(Registry.CurrentUser, SERVICE_CLIENT_REGISTER, "Instance")) {
+                    if (!UtilityHelper.RegisterKeyIsExist(Registry.CurrentUser, SERVICE_CLIENT_REGISTER, ConstData.SECURITY_INSTANCE_KEY_DIR)) {
                         //レジストリ作成
-                        UtilityHelper.CreateKeyRegister(Registry.CurrentUser, SERVICE_CLIENT_REGISTER, "Instance");
+                        UtilityHelper.CreateKeyRegister(Registry.CurrentUser, SERVICE_CLIENT_REGISTER, ConstData.SECURITY_INSTANCE_KEY_DIR);
                     }
                     //instance_idをレジストリに格納する。
-                    UtilityHelper.WriteStringRegister(Registry.CurrentUser, INSTANCE_REGISTER, "Instance_id", instanceObject.instance_id);
+                    UtilityHelper.WriteStringRegister(Registry.CurrentUser, INSTANCE_REGISTER, ConstData.SECURITY_INSTANCE_ID, instanceObject.instance_id);
                     //instance_keyをレジストリに格納する。
-                    UtilityHelper.WriteStringRegister(Registry.CurrentUser, INSTANCE_REGISTER, "Instance_key", instanceObject.instance_key);
+                    UtilityHelper.WriteStringRegister(Registry.CurrentUser, INSTANCE_REGISTER, ConstData.SECURITY_INSTANCE_KEY, instanceObject.instance_key);
                     //現在日時をレジストリに格納する。
                     DateTime now = DateTime.Now;
                     // Local date with no zero padding, so month and day can be one or two digits.
                     // Anything reading CurrentTime cannot assume fixed widths.
                     string currentDate = string.Format("{0}-{1}-{2}", now.Year, now.Month, now.Day);
-                    UtilityHelper.WriteStringRegister(Registry.CurrentUser, INSTANCE_REGISTER, "CurrentTime", currentDate);
+                    UtilityHelper.WriteStringRegister(Registry.CurrentUser, INSTANCE_REGISTER, ConstData.SECURITY_INSTANCE_CURRENTTIME, currentDate);
                 }
                 //テナント一覧取得処理
                 try {
@@ -124,7 +120,7 @@ namespace DWLocationInfoServiceLib {
                     // A transport failure becomes an HRESULT built from 0x80190000 plus
                     // WebExceptionStatus. For example, ConnectFailure (2) gives 0x80190002, which
                     // unchecked turns into a negative int.
-                    int ret = unchecked((int)(0x80190000L + (int)ex.Status));
+                    int ret = unchecked((int)(ConstData.OFFSET_WEBEXCEPTION_ERRORCODE + (int)ex.Status));
                     throw new COMException(string.Empty, ret);
                 } catch (COMException) {
                     throw;
@@ -139,7 +135,7 @@ namespace DWLocationInfoServiceLib {
                         ParseErrorJsonString(jsonString);
                         // For these two server codes, the stored instance info is cleared before
                         // the error is thrown.
-                        if (errorCode == -40204 || errorCode == -40203) {
+                        if (errorCode == ConstData.ERROR_AP_NOTEXIST_INSTANCEKEY || errorCode == ConstData.ERROR_AP_INSTANCEID_ISNULL) {
                             UtilityHelper.CleanInstanceInfo();
                         }
                     } catch (Exception) {
@@ -215,14 +211,14 @@ namespace DWLocationInfoServiceLib {
         private void SendRequestForTenantList(string tokenID) {
             // Read on every call, so credentials written by the registration step earlier in the
             // same call are picked up.
-            string instanceId = UtilityHelper.ReadStringRegister(Registry.CurrentUser, INSTANCE_REGISTER, "Instance_id");
-            string instanceKey = UtilityHelper.ReadStringRegister(Registry.CurrentUser, INSTANCE_REGISTER, "Instance_key");
+            string instanceId = UtilityHelper.ReadStringRegister(Registry.CurrentUser, INSTANCE_REGISTER, ConstData.SECURITY_INSTANCE_ID);
+            string instanceKey = UtilityHelper.ReadStringRegister(Registry.CurrentUser, INSTANCE_REGISTER, ConstData.SECURITY_INSTANCE_KEY);
             //エンドポイントURLの取得
-            string endPointURL = UtilityHelper.ReadStringRegister(Registry.LocalMachine, @"SOFTWARE\DRAVONOR\DocuWorks\DocuWorks Service Client", "Server");
+            string endPointURL = UtilityHelper.ReadStringRegister(Registry.LocalMachine, ConstData.HOST_URL, ConstData.SERVER_NAME);
             if ((endPointURL.Length > 0) && (endPointURL.Substring(endPointURL.Length - 1, 1).CompareTo("/") != 0)) {
                 endPointURL = endPointURL + "/";
             }
-            endPointURL += "api/entry";
+            endPointURL += ConstData.ENTRY_URL;
             //URLチェック
             if (!UtilityHelper.IsUrl(endPointURL)) {
                 throw new COMException(string.Empty, ERROR_INVALID_URL);
@@ -234,15 +230,15 @@ namespace DWLocationInfoServiceLib {
             //署名データを作成する
             Dictionary<string, string> dicStringInRequest = new Dictionary<string, string>()
             {
-                {"HttpMethed", "GET" },
-                {"User-Agent", "DocuWorksTray_200" },
-                {"authorization", tokenID },
-                {"InstanceId", instanceId },
-                {"ClientId", CLIENT_ID },
-                {"Nonce", nonce },
-                {"url", endPointURL },
+                {ConstData.HTTP_HEADER_METHOD, ConstData.HTTP_GET_METHOD },
+                {ConstData.HTTP_HEADER_UserAgent, ConstData.HTTP_USER_AGENT },
+                {ConstData.HTTP_HEADER_Authorization, tokenID },
+                {ConstData.HTTP_HEADER_InstanceId, instanceId },
+                {ConstData.CLIENT_ID_KEY, CLIENT_ID },
+                {ConstData.HTTP_NONCE, nonce },
+                {ConstData.HTTP_URL, endPointURL },
             };
-            string strDataSign = UtilityHelper.GetOrderyStringInRequest(dicStringInRequest, ControllerType.ENTRY);
+            string strDataSign = UtilityHelper.GetOrderedStringInRequest(dicStringInRequest, ControllerType.ENTRY);
             // Signed with the per-instance key. InstanceId is both part of the signed data and
             // sent with the request.
             hmacString = UtilityHelper.Sign(instanceKey, strDataSign);

@@ -185,25 +185,25 @@ namespace DWLocationInfoServiceLib {
             }
             try {
                 string tokenId = TokenMgr.Instance.GetTokenId(httpHelper);
-                string instanceId = UtilityHelper.ReadStringRegister(Registry.CurrentUser, INSTANCE_REGISTER, "Instance_id");
-                string instanceKey = UtilityHelper.ReadStringRegister(Registry.CurrentUser, INSTANCE_REGISTER, "Instance_key");
+                string instanceId = UtilityHelper.ReadStringRegister(Registry.CurrentUser, INSTANCE_REGISTER, ConstData.SECURITY_INSTANCE_ID);
+                string instanceKey = UtilityHelper.ReadStringRegister(Registry.CurrentUser, INSTANCE_REGISTER, ConstData.SECURITY_INSTANCE_KEY);
                 //Nounceの作成
                 string nonce = UtilityHelper.CreateNonce();
                 //署名データを作成する
                 Dictionary<string, string> dicStringInRequest = new Dictionary<string, string>()
                 {
-                    {"HttpMethed", jsonBody == null ? "GET" : "POST" },
-                    {"User-Agent", "DocuWorksTray_200" },
-                    {"authorization", tokenId },
-                    {"InstanceId", instanceId },
-                    {"ClientId", CLIENT_ID },
-                    {"Nonce", nonce },
-                    {"url", url },
+                    {ConstData.HTTP_HEADER_METHOD, jsonBody == null ? ConstData.HTTP_GET_METHOD : ConstData.HTTP_POST_METHOD },
+                    {ConstData.HTTP_HEADER_UserAgent, ConstData.HTTP_USER_AGENT },
+                    {ConstData.HTTP_HEADER_Authorization, tokenId },
+                    {ConstData.HTTP_HEADER_InstanceId, instanceId },
+                    {ConstData.CLIENT_ID_KEY, CLIENT_ID },
+                    {ConstData.HTTP_NONCE, nonce },
+                    {ConstData.HTTP_URL, url },
                 };
                 if (jsonBody != null) {
                     dicStringInRequest.Add(ConstData.HTTP_BODY, jsonBody);
                 }
-                string strDataSign = UtilityHelper.GetOrderyStringInRequest(dicStringInRequest, controllerType);
+                string strDataSign = UtilityHelper.GetOrderedStringInRequest(dicStringInRequest, controllerType);
                 string hmacString = UtilityHelper.Sign(instanceKey, strDataSign);
                 if (string.IsNullOrEmpty(hmacString)) {
                     throw new COMException(string.Empty, ERROR_INVALID_RESPONSE);

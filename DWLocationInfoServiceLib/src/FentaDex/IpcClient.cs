@@ -1,4 +1,5 @@
 using System;
+using DWLocationInfoServiceLib.DataStruct;
 using DWLocationInfoServiceLib.Utility;
 using Microsoft.Win32;
 using System.Diagnostics;
@@ -18,7 +19,7 @@ namespace FentaDex {
         /// Read once, when the type is first used. The sign-in executable is looked for in the
         /// parent folder of this install path.
         /// </summary>
-        private static string DWTOInstallPath = UtilityHelper.ReadStringRegister(Registry.LocalMachine, @"SOFTWARE\DRAVONOR\DWTO", "InstallPath");
+        private static string DWTOInstallPath = UtilityHelper.ReadStringRegister(Registry.LocalMachine, ConstData.DWTO_KEY, ConstData.DWTO_INSTALL_PATH);
         /// <summary>
         /// IpcのServerの名前
         /// </summary>

@@ -69,18 +69,14 @@ namespace FentaDex {
         /// </summary>
         /// <param name="mode">モード</param>
         public void DataTrance(bool mode) {
-            try {
-                //接続
-                _modeBackground = mode;
-                // The mode is stored before the event is raised, so handlers can read
-                // ModeBackground. Handlers run synchronously on the server side, inside the
-                // caller's remote call.
-                remoteEve = new EventArgs();
-                if (OnTrance != null) {
-                    OnTrance(remoteEve);
-                }
-            } catch (Exception) {
-                throw;
+            //接続
+            _modeBackground = mode;
+            // The mode is stored before the event is raised, so handlers can read
+            // ModeBackground. Handlers run synchronously on the server side, inside the
+            // caller's remote call.
+            remoteEve = new EventArgs();
+            if (OnTrance != null) {
+                OnTrance(remoteEve);
             }
         }
     }

@@ -15,7 +15,7 @@ namespace DWLocationInfoServiceLib.FentaDex
         private static IpcClient ipcClient = new IpcClient();
         public delegate void AsyncEventHandler();
         private AsyncEventHandler _getTokenIdTask;
-        private IAsyncResult _ia;
+        private IAsyncResult _getTokenIdResult;
         private string _tmpTokenId = string.Empty;
         /// <summary>
         /// Callers share one background fetch, and each caller waits on it in turn.
@@ -30,10 +30,10 @@ namespace DWLocationInfoServiceLib.FentaDex
 
         private TokenMgr()
         {
-            _getTokenIdTask = new AsyncEventHandler(this.ShowFentaDex);
+            _getTokenIdTask = new AsyncEventHandler(this.RequestTokenFromFentaDex);
         }
 
-        private void ShowFentaDex()
+        private void RequestTokenFromFentaDex()
         {
             try
             {
@@ -67,20 +67,20 @@ namespace DWLocationInfoServiceLib.FentaDex
                 {
                     // A new fetch starts only when none is running or the previous one has
                     // finished.
-                    if (_ia == null || _ia.IsCompleted)
+                    if (_getTokenIdResult == null || _getTokenIdResult.IsCompleted)
                     {
-                        _ia = _getTokenIdTask.BeginInvoke(null, null);
+                        _getTokenIdResult = _getTokenIdTask.BeginInvoke(null, null);
                     }
 
                     // A caller abort ends the wait but leaves the fetch running. The next call
-                    // then reuses _ia if it has not completed yet.
+                    // then reuses _getTokenIdResult if it has not completed yet.
                     while (!request.isAbortRequest())
                     {
-                        if (_ia.IsCompleted)
+                        if (_getTokenIdResult.IsCompleted)
                         {
                             // TokenMgrのスレッドが終了する前にErrorCodeを取得し終えるのを防ぐ
                             Thread.Sleep(3);
-                            _ia = null;
+                            _getTokenIdResult = null;
                             return _tmpTokenId;
                         }
 

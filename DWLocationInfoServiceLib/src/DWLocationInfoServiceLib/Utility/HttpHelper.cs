@@ -57,8 +57,7 @@ namespace DWLocationInfoServiceLib.Utility
             RegistryKey loBrilanixClientKey = null;
             try
             {
-                loBrilanixClientKey = loLocalMachine.OpenSubKey(
-                    "SOFTWARE\\DRAVONOR\\DocuWorks\\DocuWorks Service Client");
+                loBrilanixClientKey = loLocalMachine.OpenSubKey(ConstData.HOST_URL);
             }
             catch (Exception)
             {
@@ -152,7 +151,7 @@ namespace DWLocationInfoServiceLib.Utility
             request.Headers.Add(ConstData.HTTP_SIGNATURE, signature);
             if (cookie != null)
             {
-                // The token is prefixed here. The signing string in GetOrderyStringInRequest adds
+                // The token is prefixed here. The signing string in GetOrderedStringInRequest adds
                 // the same prefix, so the dictionary must hold the bare token for the signature to
                 // match.
                 cookie = "Bearer " + cookie;
@@ -185,7 +184,7 @@ namespace DWLocationInfoServiceLib.Utility
             isCompleted = false;
             // isCompleted is reset before BeginGetResponse, because the callback may run before
             // this call returns.
-            IAsyncResult ir = (IAsyncResult)request.BeginGetResponse(new AsyncCallback(RequestCompleted), request);
+            IAsyncResult ir = request.BeginGetResponse(new AsyncCallback(RequestCompleted), request);
 
             Timeout = false;
             // The timeout callback sets Timeout and then aborts the request. It is registered
@@ -199,7 +198,7 @@ namespace DWLocationInfoServiceLib.Utility
                 if (Timeout)
                 {
                     //request.Abort()はDidAbort()なので結果取得待ちをする必要なし
-                    throw new COMException(string.Empty, Convert.ToInt32(ConstData.ERROR_TIMEOUT));
+                    throw new COMException(string.Empty, ConstData.ERROR_TIMEOUT);
                 }
                 else if (isAbort)
                 {
@@ -301,7 +300,7 @@ namespace DWLocationInfoServiceLib.Utility
             // HttpWebRequestにタイムアウト設定しても効かない場合があるため
             // 別途タイムアウト監視スレッドを作成する
             isCompleted = false;
-            IAsyncResult ir = (IAsyncResult)request.BeginGetResponse(new AsyncCallback(RequestCompleted), request);
+            IAsyncResult ir = request.BeginGetResponse(new AsyncCallback(RequestCompleted), request);
 
             Timeout = false;
             ThreadPool.RegisterWaitForSingleObject(ir.AsyncWaitHandle, new WaitOrTimerCallback(TimeoutCallback), request, iTimeout, true);
@@ -312,7 +311,7 @@ namespace DWLocationInfoServiceLib.Utility
                 if (Timeout)
                 {
                     //request.Abort()はDidAbort()なので結果取得待ちをする必要なし
-                    throw new COMException(string.Empty, Convert.ToInt32(ConstData.ERROR_TIMEOUT));
+                    throw new COMException(string.Empty, ConstData.ERROR_TIMEOUT);
                 }
                 else if (isAbort)
                 {
@@ -413,7 +412,7 @@ namespace DWLocationInfoServiceLib.Utility
                 // A WebException that carries a response, such as an HTTP 4xx or 5xx, keeps that
                 // status code and body. One without a response records only webStatus.
                 if (webStatus == WebExceptionStatus.Success || 
-                   (HttpWebResponse)webex.Response != null)
+                   webex.Response != null)
                 {
                     HttpWebResponse loErrResponse = (HttpWebResponse)(webex.Response);
                     if (loErrResponse != null)

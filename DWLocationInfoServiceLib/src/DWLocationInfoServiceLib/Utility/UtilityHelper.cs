@@ -179,12 +179,12 @@ namespace DWLocationInfoServiceLib.Utility
             if (errorCode >= 0)
             {
                 // 内部エラー
-                throw new COMException(string.Empty, Convert.ToInt32(ConstData.ERROR_OTHER));
+                throw new COMException(string.Empty, ConstData.ERROR_OTHER);
             }
             else
             {
                 int resultErrorCode = (int)(ConstData.OFFSET_COM_ERRORCODE - errorCode);
-                throw new COMException(string.Empty, Convert.ToInt32(resultErrorCode));
+                throw new COMException(string.Empty, resultErrorCode);
             }
         }
 
@@ -229,15 +229,15 @@ namespace DWLocationInfoServiceLib.Utility
             // falls before midnight today. Between midnight and 04:00 it returns false. An
             // unparsable stored value makes DateTime.Parse throw.
             DateTime now = DateTime.Now;
-            string nowDate = UtilityHelper.ReadStringRegister(Registry.CurrentUser, ConstData.SECURITY_INSTANCE_KEY_PATH, ConstData.SECURITY_INSTANCE_CURRENTTIME);
-            if (string.IsNullOrEmpty(nowDate))
+            string storedDate = UtilityHelper.ReadStringRegister(Registry.CurrentUser, ConstData.SECURITY_INSTANCE_KEY_PATH, ConstData.SECURITY_INSTANCE_CURRENTTIME);
+            if (string.IsNullOrEmpty(storedDate))
             {
                 return true;
             }
-            DateTime lastDate = DateTime.Parse(nowDate);
-            DateTime todayfour = new DateTime(now.Year, now.Month, now.Day, 0, 0, 0); //AM00:00
+            DateTime lastDate = DateTime.Parse(storedDate);
+            DateTime todayMidnight = new DateTime(now.Year, now.Month, now.Day, 0, 0, 0); //AM00:00
 
-            if (now.Hour >= 4 && todayfour > lastDate)
+            if (now.Hour >= 4 && todayMidnight > lastDate)
             {
                 return true;
             }
@@ -376,12 +376,12 @@ namespace DWLocationInfoServiceLib.Utility
         /// <summary>
         /// Http情報
         /// </summary>
-        public static string GetOrderyStringInRequest(Dictionary<string, string> requestDic,
+        public static string GetOrderedStringInRequest(Dictionary<string, string> requestDic,
             ControllerType controllerType)
         {
             string requestbodyString = string.Empty;
             string requestString = string.Empty;
-            string orderyString = string.Empty;
+            string orderedString = string.Empty;
             char separate = '&';
             string httpMethod = string.Empty;
             string url = string.Empty;
@@ -433,9 +433,9 @@ namespace DWLocationInfoServiceLib.Utility
                         break;
                     }
             }
-            orderyString += httpMethod + separate;
+            orderedString += httpMethod + separate;
             requestDic.TryGetValue(ConstData.HTTP_URL, out url);
-            orderyString += url + separate;
+            orderedString += url + separate;
 
             requestDic.TryGetValue(ConstData.HTTP_HEADER_UserAgent, out UserAgent);
             requestDic.TryGetValue(ConstData.CLIENT_ID_KEY, out clientId);
@@ -444,37 +444,37 @@ namespace DWLocationInfoServiceLib.Utility
             requestDic.TryGetValue(ConstData.HTTP_NONCE, out nonce);
             if (!string.IsNullOrEmpty(UserAgent))
             {
-                orderyString += ConstData.HTTP_HEADER_UserAgent + "=" + UserAgent + separate;
+                orderedString += ConstData.HTTP_HEADER_UserAgent + "=" + UserAgent + separate;
             }
             if (!string.IsNullOrEmpty(authorization))
             {
                 // The bare token is expected here, because this line adds the "Bearer " prefix.
                 // The header order must match the server's order, or the signature will not match.
-                orderyString += ConstData.HTTP_HEADER_Authorization + "=" + "Bearer " + authorization + separate;
+                orderedString += ConstData.HTTP_HEADER_Authorization + "=" + "Bearer " + authorization + separate;
             }
             if (!string.IsNullOrEmpty(clientId))
             {
-                orderyString += ConstData.CLIENT_ID_KEY + "=" + clientId + separate;
+                orderedString += ConstData.CLIENT_ID_KEY + "=" + clientId + separate;
             }
             if (!string.IsNullOrEmpty(instanceId))
             {
-                orderyString += ConstData.HTTP_HEADER_InstanceId + "=" + instanceId + separate;
+                orderedString += ConstData.HTTP_HEADER_InstanceId + "=" + instanceId + separate;
             }
             if (!string.IsNullOrEmpty(nonce))
             {
                 // Nonce is written with no trailing '&'. The body, if present, adds its own
                 // leading separator.
-                orderyString += ConstData.HTTP_NONCE + "=" + nonce;
+                orderedString += ConstData.HTTP_NONCE + "=" + nonce;
             }
             if (!string.IsNullOrEmpty(requestString))
             {
-                orderyString += separate + requestString;
+                orderedString += separate + requestString;
             }
             // This removes the trailing '&' left when nonce and body are both absent. For example,
             // "get&u&" becomes "get&u".
-            orderyString = orderyString.TrimEnd(separate);
-            orderyString = orderyString.ToLower();
-            return orderyString;
+            orderedString = orderedString.TrimEnd(separate);
+            orderedString = orderedString.ToLower();
+            return orderedString;
         }
 
         /// <summary>
@@ -493,7 +493,7 @@ namespace DWLocationInfoServiceLib.Utility
                 }
                 if (String.IsNullOrEmpty(key))
                 {
-                    key = ("");
+                    key = "";
                 }
                 // The key is lowercased and trimmed, so keys that differ only in case or
                 // surrounding whitespace produce the same signature.
@@ -512,19 +512,19 @@ namespace DWLocationInfoServiceLib.Utility
                 {
                     return String.Empty;
                 }
-                byte[] akey = hasher.ComputeHash(bContent);
-                if (akey == null)
+                byte[] hash = hasher.ComputeHash(bContent);
+                if (hash == null)
                 {
                     return String.Empty;
                 }
-                string base64 = Convert.ToBase64String(akey);
+                string base64 = Convert.ToBase64String(hash);
                 if (base64 == null)
                 {
                     return String.Empty;
                 }
                 // The Base64 output is URL-encoded, because '+', '/' and '=' would otherwise be
                 // changed in a header value.
-                return (HttpUtility.UrlEncode(base64));
+                return HttpUtility.UrlEncode(base64);
             }
             catch (Exception e)
             {
