@@ -27,7 +27,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void F1_StartsOnceAndServesIpc()
+        public void StartsOnceAndServesIpc()
         {
             Env.SetServer(Env.ServerUrl);
             Process first = Process.Start(FentaDexExe);
@@ -45,7 +45,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void F7_IpcClientGetsTheTokensPublishedOnTheRemoteObject()
+        public void IpcClientGetsTheTokensPublishedOnTheRemoteObject()
         {
             Env.SetServer(Env.ServerUrl);
             Process.Start(FentaDexExe);
@@ -65,7 +65,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void L7_TokenStartsFentaDexWhenItDoesNotAnswer()
+        public void TokenStartsFentaDexWhenItDoesNotAnswer()
         {
             Env.SetServer(Env.ServerUrl);
             Assert.False(Answers());

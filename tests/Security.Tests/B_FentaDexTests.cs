@@ -70,7 +70,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void F1_MainFormIsHiddenWithTrayIconMenuAndIpcServer()
+        public void MainFormIsHiddenWithTrayIconMenuAndIpcServer()
         {
             Assert.False(Form.ShowInTaskbar);
             NotifyIcon icon = Env.Get<NotifyIcon>(Form, "notifyIcon_Authentication");
@@ -80,7 +80,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void F2_MenuOffersLoginOrLogoutByStoredTokenAndNeitherWhileRunning()
+        public void MenuOffersLoginOrLogoutByStoredTokenAndNeitherWhileRunning()
         {
             LogOut();
             Assert.Equal(new[] { true, false }, OpenMenu());
@@ -98,7 +98,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void F3_LoginSignsInThroughTheBrowserAndStoresTheTokenEncrypted()
+        public void LoginSignsInThroughTheBrowserAndStoresTheTokenEncrypted()
         {
             LogOut();
             LogIn();
@@ -114,7 +114,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void F3_LoginFailureShowsTheMessageForItsErrorCode()
+        public void LoginFailureShowsTheMessageForItsErrorCode()
         {
             WriteToken("refresh", DateTime.Now);
             Env.SetServer(Env.DeadUrl());
@@ -133,7 +133,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void F4_LogoutDeletesTheTokenClearsIpcAndStopsTheTimer()
+        public void LogoutDeletesTheTokenClearsIpcAndStopsTheTimer()
         {
             LogIn();
             _ui.Ui(() => Env.Call(Form, "GetToken"));
@@ -147,7 +147,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void F5_BrowserMenuOpensTheServerValue()
+        public void BrowserMenuOpensTheServerValue()
         {
             HttpListener page = new HttpListener();
             string url = Env.DeadUrl();
@@ -170,7 +170,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void F8_TokenIsRefreshedOnlyAfterTheFiftyMinuteTimer()
+        public void TokenIsRefreshedOnlyAfterTheFiftyMinuteTimer()
         {
             LogIn();
             System.Timers.Timer timer = Env.Get<System.Timers.Timer>(typeof(FentaDexForm), "tokenLifeTimer");
@@ -187,7 +187,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void F9_LogModeFromCurrentUserOverridesLocalMachine()
+        public void LogModeFromCurrentUserOverridesLocalMachine()
         {
             string log = Env.TraceLog();
             string run = Guid.NewGuid().ToString("N");
@@ -215,7 +215,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void F10_SignInRequestsGoThroughAValidProxy()
+        public void SignInRequestsGoThroughAValidProxy()
         {
             int port;
             Func<string> requestLine = Env.OneShotProxy(out port, "{\"access_token\":\"a\",\"id_token\":\"i\",\"refresh_token\":\"r2\"}");

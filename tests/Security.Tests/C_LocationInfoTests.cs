@@ -64,7 +64,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void L1_GetTenantListRegistersAnInstanceAndListsTheTenants()
+        public void GetTenantListRegistersAnInstanceAndListsTheTenants()
         {
             UtilityHelper.CleanInstanceInfo();
             TenantItem[] tenants;
@@ -76,7 +76,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void L2_CancelAbortsTheRunningRequestAndLeavesTheListNull()
+        public void CancelAbortsTheRunningRequestAndLeavesTheListNull()
         {
             LocationInfoEntryServiceImp entry = new LocationInfoEntryServiceImp();
             TenantItem[] tenants;
@@ -92,7 +92,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void L2_CancelDuringRegistrationStoresNothingAndLeavesTheListNull()
+        public void CancelDuringRegistrationStoresNothingAndLeavesTheListNull()
         {
             LocationInfoEntryServiceImp entry = new LocationInfoEntryServiceImp();
             TenantItem[] tenants;
@@ -122,7 +122,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void L3_RegisterStoresTheLocationAndAnUnknownTenantIsRefused()
+        public void RegisterStoresTheLocationAndAnUnknownTenantIsRefused()
         {
             ILocationInfoLogService log = Log();
             string documentId = NewId();
@@ -134,7 +134,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void L4_TraySearchReturnsItsDocumentsPaged()
+        public void TraySearchReturnsItsDocumentsPaged()
         {
             ILocationInfoLogService log = Log();
             string trayId = NewId();
@@ -154,7 +154,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void L5_DocumentSearchReturnsEachLocationOfTheDocument()
+        public void DocumentSearchReturnsEachLocationOfTheDocument()
         {
             ILocationInfoLogService log = Log();
             string documentId = NewId();
@@ -167,7 +167,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void L6_CancelSearchAbortsTheRunningSearchAndLeavesTheResultsNull()
+        public void CancelSearchAbortsTheRunningSearchAndLeavesTheResultsNull()
         {
             ILocationInfoLogService log = Log();
             int total;
@@ -185,7 +185,7 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void L8_RequestsGoThroughTheProxyWhenUseFlagIsSet()
+        public void RequestsGoThroughTheProxyWhenUseFlagIsSet()
         {
             int port;
             Func<string> requestLine = Env.OneShotProxy(out port, "{\"total\":0}");

@@ -8,7 +8,7 @@ namespace Security.Tests
     public class Z_ExitTests
     {
         [Fact]
-        public void F6_ExitHidesTheTrayIconAndEndsTheProgram()
+        public void ExitHidesTheTrayIconAndEndsTheProgram()
         {
             UiHarness ui = UiHarness.Instance;
             NotifyIcon icon = Env.Get<NotifyIcon>(ui.Form, "notifyIcon_Authentication");
